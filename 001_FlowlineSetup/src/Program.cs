@@ -90,8 +90,10 @@ namespace FlowlineSetup
 
         private static void CreateShortcuts(string executablePath, string workingDirectory, string uninstallPath)
         {
-            var shellType = Type.GetTypeFromProgID("WScript.Shell");
-            // Without WScript.Shell, shortcuts are skipped silently and the client still launches.
+            Type shellType = null;
+            try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { }
+            // Without WScript.Shell, or without COM at all (Mono throws NotImplementedException),
+            // shortcuts are skipped silently and the client still launches.
             if (shellType == null) return;
             dynamic shell = Activator.CreateInstance(shellType);
 
