@@ -38,7 +38,7 @@ namespace FlowlineDesktop
             Uri uri;
             // Only the exact HTTPS origin on port 443 with path "/" is accepted. AbsolutePath
             // excludes any query or fragment, so those are not checked.
-            return Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == "orders.example" && uri.Port == 443 && uri.AbsolutePath == "/";
+            return Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == "production.example" && uri.Port == 443 && uri.AbsolutePath == "/";
         }
 
         public string Handle(string message)
