@@ -15,7 +15,7 @@ using Xunit;
 namespace FlowlineTests
 {
     /// <summary>
-    /// Each test runs a shown MainForm with the WebView2 stand-in on a UI thread of its own, its
+    /// Each test runs a shown MainForm with the WebView2 stand-in on the tests' one UI thread, its
     /// folders in a temporary place and the stand-in's output captured.
     /// </summary>
     public sealed class MainFormTests : IDisposable
@@ -130,6 +130,7 @@ namespace FlowlineTests
             {
                 Assert.Equal(1, form.Opacity);
                 WaitFor("{\"type\":\"window-state\",\"maximized\":false}");
+                // WM_KEYDOWN, handed to the form as the message loop does.
                 var f5 = Message.Create(form.Handle, 0x0100, (IntPtr)Keys.F5, IntPtr.Zero);
                 Assert.True(form.PreProcessMessage(ref f5));
                 Pump(() => Lines().Count(line => line == "page " + StartUrl) == 2);
