@@ -31,10 +31,10 @@ namespace FlowlineTests
                     bool exited = process.WaitForExit(30000);
                     if (!exited) process.Kill();
                     Assert.True(exited);
+                    // Under Mono another process's name is mono-sgen, so the client is found by its command line.
+                    client = Process.GetProcesses().Single(running => CommandLine(running.Id).Contains(Path.Combine(installDir, "FlowlineDesktop.exe")));
                     Assert.True(shown.Wait(30000));
                 }
-                // Under Mono another process's name is mono-sgen, so the client is found by its command line.
-                client = Process.GetProcesses().Single(running => CommandLine(running.Id).Contains(Path.Combine(installDir, "FlowlineDesktop.exe")));
 
                 Assert.Empty(Directory.GetDirectories(installDir));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(built, "FlowlineDesktop.exe")), File.ReadAllBytes(Path.Combine(installDir, "FlowlineDesktop.exe")));
