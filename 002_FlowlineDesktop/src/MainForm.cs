@@ -141,7 +141,9 @@ namespace FlowlineDesktop
             }
             if (!args.IsSuccess)
             {
-                // Any later failed navigation also closes the app, not only the first.
+                // Only a failed first navigation closes the unseen app. Later ones, such as a
+                // cancelled link to another host or a download, leave the window open.
+                if (windowStateReady) return;
                 MessageBox.Show("应用窗口加载失败。\n\n错误：" + args.WebErrorStatus, "光普瑞生产流程", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Close();
                 return;

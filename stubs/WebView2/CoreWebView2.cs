@@ -60,6 +60,8 @@ namespace Microsoft.Web.WebView2.Core
                 if (starting.Cancel)
                 {
                     Console.WriteLine("navigation cancelled " + target.AbsoluteUri);
+                    // As in WebView2, a cancelled navigation still completes, unsuccessfully.
+                    NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
                     return;
                 }
                 view.Source = target;
@@ -189,7 +191,8 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2WebErrorStatus
     {
         Unknown,
-        ConnectionAborted
+        ConnectionAborted,
+        OperationCanceled
     }
 
     public enum CoreWebView2PermissionKind

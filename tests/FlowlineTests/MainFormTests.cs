@@ -114,6 +114,20 @@ namespace FlowlineTests
             Pump(() => false, 100);
         }
 
+        // Closes any dialog that body opens, as a user would, so a modal one cannot hold the thread.
+        private void ClosingDialogs(Action body)
+        {
+            using (var closeDialog = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                closeDialog.Tick += (sender, args) =>
+                {
+                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(open => open != form).ToArray()) dialog.Close();
+                };
+                closeDialog.Start();
+                body();
+            }
+        }
+
         private string Zip(string name, params string[] entries)
         {
             string path = Path.Combine(folder, name);
@@ -143,8 +157,14 @@ namespace FlowlineTests
         {
             Run(() =>
             {
-                page.FromPage("navigate https://elsewhere.example/help");
-                WaitFor("navigation cancelled https://elsewhere.example/help");
+                // The cancelled navigation completes unsuccessfully, and the app stays open.
+                ClosingDialogs(() =>
+                {
+                    page.FromPage("navigate https://elsewhere.example/help");
+                    WaitFor("navigation cancelled https://elsewhere.example/help");
+                    Pump(() => false, 500);
+                });
+                Assert.False(form.IsDisposed);
                 Assert.Equal(StartUrl, ((WebView2)form.Controls[0]).Source.AbsoluteUri);
                 page.FromPage("new-window https://elsewhere.example/help");
                 Assert.Contains("new-window handled https://elsewhere.example/help", Lines());
@@ -218,15 +238,7 @@ namespace FlowlineTests
         {
             Run(() =>
             {
-                using (var closeDialog = new System.Windows.Forms.Timer { Interval = 200 })
-                {
-                    closeDialog.Tick += (sender, args) =>
-                    {
-                        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(open => open != form).ToArray()) dialog.Close();
-                    };
-                    closeDialog.Start();
-                    page.FromPage("{\"type\":\"download-location\"}");
-                }
+                ClosingDialogs(() => page.FromPage("{\"type\":\"download-location\"}"));
                 Assert.Contains("{\"type\":\"download-location\",\"path\":\"" + downloads + "\"}", Lines());
             });
         }
