@@ -593,8 +593,10 @@ namespace FlowlineDesktop
             {
                 MINMAXINFO info = (MINMAXINFO)Marshal.PtrToStructure(message.LParam, typeof(MINMAXINFO));
                 Rectangle area = Screen.FromHandle(Handle).WorkingArea;
-                info.ptMaxPosition.X = area.Left;
-                info.ptMaxPosition.Y = area.Top;
+                // The position is relative to the monitor's own origin, not the virtual screen.
+                Rectangle monitor = Screen.FromHandle(Handle).Bounds;
+                info.ptMaxPosition.X = area.Left - monitor.Left;
+                info.ptMaxPosition.Y = area.Top - monitor.Top;
                 info.ptMaxSize.X = area.Width;
                 info.ptMaxSize.Y = area.Height;
                 Marshal.StructureToPtr(info, message.LParam, false);
