@@ -51,13 +51,15 @@ namespace FlowlineSetup
 
                 var uninstallCmd = Path.Combine(installDir, "Uninstall.cmd");
                 // The paths in this script must match the folder and shortcut names used in Main
-                // and CreateShortcuts. The final rmdir also deletes the script itself.
+                // and CreateShortcuts. The final rmdir also deletes the script itself, once the script
+                // has left the install folder, its working directory from the shortcut.
                 File.WriteAllText(uninstallCmd,
                     "@echo off\r\n" +
                     "taskkill /f /im FlowlineDesktop.exe >nul 2>&1\r\n" +
                     "del \"%USERPROFILE%\\Desktop\\Flowline.lnk\" >nul 2>&1\r\n" +
                     "del \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\Flowline\\Flowline.lnk\" >nul 2>&1\r\n" +
                     "del \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\Flowline\\Uninstall Flowline.lnk\" >nul 2>&1\r\n" +
+                    "cd /d \"%LOCALAPPDATA%\"\r\n" +
                     "rmdir /s /q \"%LOCALAPPDATA%\\Programs\\Flowline\" >nul 2>&1\r\n" +
                     "exit /b 0\r\n");
 
