@@ -592,11 +592,11 @@ namespace FlowlineDesktop
             if (message.Msg == WM_GETMINMAXINFO)
             {
                 MINMAXINFO info = (MINMAXINFO)Marshal.PtrToStructure(message.LParam, typeof(MINMAXINFO));
-                Rectangle area = Screen.FromHandle(Handle).WorkingArea;
+                Screen screen = Screen.FromHandle(Handle);
+                Rectangle area = screen.WorkingArea;
                 // The position is relative to the monitor's own origin, not the virtual screen.
-                Rectangle monitor = Screen.FromHandle(Handle).Bounds;
-                info.ptMaxPosition.X = area.Left - monitor.Left;
-                info.ptMaxPosition.Y = area.Top - monitor.Top;
+                info.ptMaxPosition.X = area.Left - screen.Bounds.Left;
+                info.ptMaxPosition.Y = area.Top - screen.Bounds.Top;
                 info.ptMaxSize.X = area.Width;
                 info.ptMaxSize.Y = area.Height;
                 Marshal.StructureToPtr(info, message.LParam, false);
