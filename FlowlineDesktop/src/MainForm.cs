@@ -424,8 +424,7 @@ namespace FlowlineDesktop
             }
             else
             {
-                Rectangle workingArea = Screen.FromControl(this).WorkingArea;
-                MaximizedBounds = workingArea;
+                MaximizedBounds = Screen.FromControl(this).WorkingArea;
                 WindowState = FormWindowState.Maximized;
             }
             NotifyWindowState();

@@ -71,8 +71,7 @@ namespace FlowlineDesktop
                 }
                 using (OrderSqlite database = new OrderSqlite(databasePath))
                 {
-                    object result = Run(database, scope, request);
-                    response["result"] = result;
+                    response["result"] = Run(database, scope, request);
                     // Set only after Run returns, so a thrown operation leaves ok false.
                     response["ok"] = true;
                 }
@@ -94,7 +93,7 @@ namespace FlowlineDesktop
             switch ((string)input["operation"])
             {
                 case "activate":
-                    Action seedScope = () =>
+                    database.Transaction(() =>
                     {
                         // Dropping every other scope's rows and seeding the marker in one BEGIN
                         // IMMEDIATE transaction keeps the previous user's orders from surviving a
@@ -104,8 +103,7 @@ namespace FlowlineDesktop
                         // accepts no 'scope' kind, and list requires orderId > after >= 0 and a
                         // non-empty payload, so the marker is never returned.
                         database.Execute("INSERT OR IGNORE INTO offline_orders VALUES (?, 'scope', 0, 0, '', '')", scope);
-                    };
-                    database.Transaction(seedScope);
+                    });
                     return null;
                 case "clear":
                     database.Execute("DELETE FROM offline_orders WHERE scope = ?", scope);
@@ -138,7 +136,7 @@ namespace FlowlineDesktop
                     return null;
                 case "get":
                     List<Dictionary<string, object>> items = database.Read("SELECT kind, orderId, savedAt, searchText, payload FROM offline_orders WHERE scope = ? AND kind = ? AND orderId = ?", scope, Kind(input), Number(input, "orderId", 1));
-                    return items.Count == 0 ? (object)null : items[0];
+                    return items.Count == 0 ? null : items[0];
                 case "list":
                     object queryValue;
                     string query = input.TryGetValue("query", out queryValue) ? (string)queryValue : "";
